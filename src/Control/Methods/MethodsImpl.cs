@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Brimerel.Interfaces.InstrumentAccess_V1.Control.Methods;
+using Brimerel.MethodEditor.Link;
+using Brimerel.MethodEditor.Link.Toolbox;
+using Brimerel.Prometheus.Client;
+using Brimerel.Prometheus.Data;
+using Brimerel.Prometheus.Data.Experiment;
+using Brimerel.Prometheus.Manager.Client;
+using Brimerel.Prometheus.Manager.Com;
+using ITable = Brimerel.Interfaces.InstrumentAccess_V1.Control.Methods.ITable;
+
+namespace Brimerel.Prometheus.Access.Control.Methods
+{
+	class MethodsImpl : IMethods
+	{
+		readonly Brimerel.MethodEditor.Generic.InstrumentValues m_instrumentValues;
+		readonly FullNodeInfo m_directMethodAccess;
+		readonly MethodEditorImplementationV1_1 m_methodEditor;
+		MethodFileInfo m_method;
+		readonly Dictionary<string, TableColumnDescription> m_inclusionInfo;
+		readonly Dictionary<string, TableColumnDescription> m_exclusionInfo;
+		readonly string m_inclusionTableXmlName;
+		readonly string m_exclusionTableXmlName;
+		readonly InstrumentSettings m_instrumentSettings;
+		readonly OnlineMethodValidationInstrumentProperties m_validationProperties;
+
+		internal MethodsImpl( int instrumentId, RegistryInstrumentSettings instrumentSettings, InfoBag bag, 
+			Brimerel.Prometheus.Access.Control.InstrumentValues.InstrumentValuesImpl box)
+		{
+			m_instrumentSettings = instrumentSettings;
+			InstrumentId = instrumentId;
+			InfoBag = bag;
+			ValueBox = box;
+			m_validationProperties = new OnlineMethodValidationInstrumentProperties( InfoBag );
+			m_directMethodAccess = InfoBag.Track( WellKnownNode.DirectMethodAccess );
+			m_methodEditor = new MethodEditorImplementationV1_1( InstrumentId, m_instrumentSettings, null );
+			m_methodEditor.Instantiate();
+			m_instrumentValues = m_methodEditor.InstrumentValues;
+			foreach ( var leaf in m_instrumentValues.Toolbox.GetMethod().Leaves )
+			{
+				var tableInclusion = leaf as ITableInclusion;
+				var tableExclusion = leaf as ITableExclusion;
+				if ( tableInclusion != null )
+					m_inclusionInfo = GetTableInfo( tableInclusion, out m_inclusionTableXmlName );
+				if ( tableExclusion != null )
+					m_exclusionInfo = GetTableInfo( tableExclusion, out m_exclusionTableXmlName );
+			}
+		}
+
+		internal Brimerel.Prometheus.Access.Control.InstrumentValues.InstrumentValuesImpl ValueBox { get; private set; }
+
+		internal int InstrumentId { get; private set; }
+
+		internal InfoBag InfoBag { get; private set; }
+
+		Dictionary<string, TableColumnDescription> GetTableInfo( Brimerel.MethodEditor.Link.ITable table, out string xmlName )
+		{
+			var result = new Dictionary<string, TableColumnDescription>();
+			foreach ( var column in table.GetInfo() )
+			{
+				var col = new TableColumnDescription( column );
+				result[col.Name] = col;
+			}
+			var prop = ( table as object ).GetType().GetProperty( "XmlTableType", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.Instance );
+			xmlName = (string) prop.GetValue( table, null );
+			return result;
+		}
+
+		readonly double m_maxDecimal = 7.843588088912169e+28;
+
+		decimal ToDecimal( double arg )
+		{
+			return (decimal) Math.Min( Math.Max( arg, -m_maxDecimal ), m_maxDecimal );
+		}
+
+		MethodFileInfo Load( string filename )
+		{
+			filename = ( filename ?? "" ).Trim();
+			if ( filename == "" )
+				throw new ArgumentException( "The method name must be given.", "methodName" );
+			if ( m_method != null && m_method.Filename == filename )
+				return m_method;
+
+			var method = new MethodFileInfo( filename, InfoBag, m_validationProperties );
+			if ( !method.ReRead( Constants.ServerDisplayName( InstrumentId ) ) )
+				throw new Exception( method.Error );
+
+			// if exists, release
+			if ( m_method != null )
+				try { m_method.Dispose(); }
+				catch {}
+			m_method = method;
+
+			return m_method;
+		}
+
+		internal Table CreateTableInternal( Type tableType )
+		{
+			if ( typeof( IInclusionTable ).IsAssignableFrom( tableType ) )
+				return new InclusionTable( m_inclusionInfo, m_inclusionTableXmlName, ValueBox );
+			if ( typeof( IExclusionTable ).IsAssignableFrom( tableType ) )
+				return new ExclusionTable( m_exclusionInfo, m_exclusionTableXmlName, ValueBox );
+			if ( tableType == null )
+				throw new ArgumentNullException( "tableType" );
+			throw new ArgumentException( "The passed type does not derive from or is equal to a known method table type.", "tableType" );
+		}
+
+		public ITable CreateTable( Type tableType )
+		{
+			return CreateTableInternal( tableType );
+		}
+
+		public bool ReplaceTable( int tableIndex, long runningNumber, ITable table )
+		{
+			if ( runningNumber == 0 )
+				throw new ArgumentOutOfRangeException( "runningNumber", "The value must not be 0." );
+			if ( table == null )
+				throw new ArgumentNullException( "table" );
+			var tbl = table as Table;
+			if ( tbl == null )
+				throw new ArgumentException( "The passed table has to be generated by this interface.", "table" );
+			var sb = new StringBuilder( 16 * 1024 );
+			sb.AppendFormat( System.Globalization.NumberFormatInfo.InvariantInfo, "ReplaceTable({0};{1};{2}", tbl.TransferName, tableIndex, runningNumber );
+			tbl.DumpTransferXml( sb );
+			sb.Append( ')' );
+			return m_directMethodAccess.ExecuteContextMenu( "Submit", sb.ToString() );
+		}
+
+		public ITable LoadTable( string methodName, int tableIndex, Type tableType )
+		{
+			var tableLike = CreateTableInternal( tableType );
+			var method = Load( methodName );
+			var doc = new XmlDocument();
+			var tmpXml = method.Content;
+			doc.LoadXml( tmpXml );
+
+			XmlNode node = null;
+			var masses = doc["InstrumentSetupMethod"][tableLike.XmlName];
+			if ( masses != null )
+				foreach ( XmlNode childNode in masses.ChildNodes )
+					if ( childNode.Name == "Masses" )
+					{
+						var arg = childNode.Attributes["id"];
+						if ( ( arg != null ) && ( arg.InnerText == tableIndex.ToString( System.Globalization.NumberFormatInfo.InvariantInfo ) ) )
+						{
+							node = childNode;
+							break;
+						}
+					}
+
+			if ( node == null )
+				return null;
+			foreach ( XmlNode childNode in node.ChildNodes )
+			{
+				var row = tableLike.CreateRowInternal();
+				row.ReadFrom( childNode );
+				tableLike.Rows.Add( row );
+			}
+			return tableLike;
+		}
+	}
+}
