@@ -162,5 +162,12 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 			}
 			return tableLike;
 		}
+
+		internal Brimerel.Interfaces.ExactiveAccess_V2.Control.Methods.IMethodEditor OpenMethodEditor( string methodName )
+		{
+			var implementation = new MethodEditorImplementationV1_1( InstrumentId, m_instrumentSettings, Load( methodName ).Content );
+			implementation.Instantiate();
+			return new MethodEditorImpl( this, implementation );
+		}
 	}
 }
