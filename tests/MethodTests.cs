@@ -147,7 +147,9 @@ namespace Brimerel.Prometheus.Access.Tests
 		{
 			InstrumentAccess access;
 			var instrument = HostOn(out access);
-			Assert.Throws<ArgumentException>(() => access.Acquisition.CreateMethodAcquisition(Path.Combine(m_folder, "missing.meth")));
+			var refused = Assert.Throws<ArgumentException>(() => access.Acquisition.CreateMethodAcquisition(Path.Combine(m_folder, "missing.meth")));
+			Assert.Equal("methodFileName", refused.ParamName);
+			Assert.Contains("missing.meth cannot be used", refused.Message);
 			var path = WriteMethod(Method);
 			var workflow = access.Acquisition.CreateMethodAcquisition(path);
 			File.Delete(path);
@@ -173,10 +175,7 @@ namespace Brimerel.Prometheus.Access.Tests
 
 			Assert.True(access.Methods.ReplaceTable(1, 7, table));
 			var sent = Sent(instrument, WellKnownNode.DirectMethodAccess, "Submit").Single();
-			Assert.StartsWith("ReplaceTable(Inclusion;1;7\n", sent);
-			Assert.Contains("Mass=445.12", sent);
-			Assert.Contains("Charge=2", sent);
-			Assert.EndsWith(")", sent);
+			Assert.Equal("ReplaceTable(Inclusion;1;7\nMass=445.12;Charge=2)", sent);
 		}
 
 		[Fact]

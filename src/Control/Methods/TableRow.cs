@@ -132,9 +132,10 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 			foreach ( var name in table.Mandatory )
 				if ( !ContainsKey( name ) )
 					throw new InvalidOperationException( "Cell \"" + name + "\" is missing in a row." );
+			var start = sb.Length;
 			foreach ( var others in dataStore )
 			{
-				if ( sb.Length != 0 )
+				if ( sb.Length != start )
 					sb.Append( ';' );
 				if ( others.Value.Column != null )
 					sb.Append( others.Value.Column.XmlName );

@@ -31,9 +31,9 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition.Workflow
       {
         this.MethodName = methodFileName;
       }
-      catch ( ArgumentException )
+      catch ( ArgumentException ex )
       {
-        throw new ArgumentException("methodFileName");
+        throw new ArgumentException(ex.Message, "methodFileName");
       }
       try
       {
