@@ -265,7 +265,7 @@ namespace Brimerel.Prometheus.Access.Tests
 			var instrument = Hosting.Host(out access);
 			using (var scans = access.GetScans(true))
 			{
-				Assert.Throws<InvalidOperationException>(() => access.GetScans(false));
+				Assert.Throws<InvalidOperationException>(() => access.GetScans(true));
 				Assert.Equal(new[] { "FirstMass", "LastMass", "Resolution", "Polarity" }, scans.PossibleParameters.Select(p => p.Name));
 
 				var repeating = scans.CreateRepeatingScan();

@@ -19,7 +19,6 @@ namespace Brimerel.Prometheus.Manager.Client
 	{
 		private readonly Dictionary<ulong, FullNodeInfo> m_nodes = new Dictionary<ulong, FullNodeInfo>();
 		private bool m_connectRequested;
-		private bool m_connected;
 		private int m_status;
 
 		public InfoBag(int instrumentId)
@@ -45,7 +44,7 @@ namespace Brimerel.Prometheus.Manager.Client
 
 		public bool Connected
 		{
-			get { return m_connected; }
+			get { return (m_status & 4) != 0; }
 		}
 
 		public event EventHandler ConnectionChanged;
@@ -109,9 +108,8 @@ namespace Brimerel.Prometheus.Manager.Client
 			int status = (ServiceConnected ? 1 : 0) | (instrument != null ? 2 : 0) | (connected ? 4 : 0);
 			if (status == m_status)
 				return;
+			bool connecting = connected && !Connected;
 			m_status = status;
-			bool connecting = connected && !m_connected;
-			m_connected = connected;
 			if (connecting)
 				foreach (var node in TrackedNodes)
 				{
