@@ -123,20 +123,24 @@ namespace Brimerel.Prometheus.Manager.Client
 
 		internal void OnDataChanged(ulong handle, ControlTreeData data)
 		{
-			FullNodeInfo node;
-			lock (m_nodes)
-				m_nodes.TryGetValue(handle, out node);
+			var node = Tracked(handle);
 			if (node != null)
 				node.OnDataChanged(data);
 		}
 
 		internal void OnContextMenuChanged(ulong handle)
 		{
+			var node = Tracked(handle);
+			if (node != null)
+				node.OnContextMenuChanged();
+		}
+
+		private FullNodeInfo Tracked(ulong handle)
+		{
 			FullNodeInfo node;
 			lock (m_nodes)
 				m_nodes.TryGetValue(handle, out node);
-			if (node != null)
-				node.OnContextMenuChanged();
+			return node;
 		}
 
 		internal bool Execute(ulong handle, string command, string argument)
