@@ -197,6 +197,13 @@ namespace Brimerel.Prometheus.Access.Tests
 			Assert.False(voltage.Set("11"));
 			Assert.False(voltage.Execute("Reset", ""));
 			Assert.Equal("5", voltage.Content.Content);
+
+			// A lower role asks again: the rights are checked anew, not taken from the cached value.
+			access.CurrentUserRole = "Service";
+			Assert.False(values.Get(0x999UL).Set("6"));
+			access.CurrentUserRole = "User";
+			Assert.Throws<PrivilegeNotHeldException>(() => values.Get(0x999UL));
+			Assert.Equal("5", instrument.GetValue(0x999));
 		}
 
 		[Fact]

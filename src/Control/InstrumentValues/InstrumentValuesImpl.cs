@@ -89,49 +89,51 @@ namespace Brimerel.Prometheus.Access.Control.InstrumentValues
 
 		private Value Get(UInt64 number, String name, bool isWellKnownNode, System.Reflection.Assembly callingAssembly)
 		{
-			Value value;
-			if (!m_values.TryGetValue(number, out value))
+			// The rights are checked on every request, as the role or the calling assembly may differ from
+			// those of the cached value.
+			Role.Set missed;
+			bool isAllowed = Validator.Verify(callingAssembly, out missed);
+
+			if (!isAllowed && ProhibitedWellKnownNodes.Contains((WellKnownNode)number))
 			{
-				Role.Set missed;
-				bool isAllowed = Validator.Verify(callingAssembly, out missed);
+				throw new PrivilegeNotHeldException("OperatingSystem");
+			}
 
-				if (!isAllowed && ProhibitedWellKnownNodes.Contains((WellKnownNode)number))
+			bool readOnly;
+			if (isWellKnownNode)
+			{
+				if (ReadOnlyWellKnownNodes.Contains((WellKnownNode)number))
 				{
-					throw new PrivilegeNotHeldException("OperatingSystem");
+					// Only name available without permission, e.g. used for name matching in GetInstrumentValue. 
+					readOnly = true;
 				}
-
-				if (isWellKnownNode)
+				else if (FactoryWellKnownNodes.Contains((WellKnownNode)number))
 				{
-					if (ReadOnlyWellKnownNodes.Contains((WellKnownNode)number))
+					if (!isAllowed && (missed & Role.Set.Factory) == 0 && !Role.HasFactory)
 					{
-						// Only name available without permission, e.g. used for name matching in GetInstrumentValue. 
-						value = new Value(this, number, name, true);
-						m_values[number] = value;
+						throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Factory, CultureInfo.CurrentUICulture));
 					}
-					else if (FactoryWellKnownNodes.Contains((WellKnownNode)number))
-					{
-						if (!isAllowed && (missed & Role.Set.Factory) == 0 && !Role.HasFactory)
-						{
-							throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Factory, CultureInfo.CurrentUICulture));
-						}
-						value = new Value(this, number, name, false);
-						m_values[number] = value;
-					}
-					else
-					{
-						value = new Value(this, number, name, !Role.HasApi && (missed & Role.Set.Api) == 0);
-						m_values[number] = value;
-					}
+					readOnly = false;
 				}
 				else
 				{
-					if (!isAllowed && (missed & Role.Set.Service) == 0 && !Role.HasService)
-					{
-						throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Service, CultureInfo.CurrentUICulture));
-					}
-					value = new Value(this, number, name, !Role.HasDeveloper && (missed & Role.Set.Developer) == 0);
-					m_values[number] = value;
+					readOnly = !Role.HasApi && (missed & Role.Set.Api) == 0;
 				}
+			}
+			else
+			{
+				if (!isAllowed && (missed & Role.Set.Service) == 0 && !Role.HasService)
+				{
+					throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Service, CultureInfo.CurrentUICulture));
+				}
+				readOnly = !Role.HasDeveloper && (missed & Role.Set.Developer) == 0;
+			}
+
+			Value value;
+			if (!m_values.TryGetValue(number, out value) || value.ReadOnly != readOnly)
+			{
+				value = new Value(this, number, name, readOnly);
+				m_values[number] = value;
 			}
 
 			return value;

@@ -24,7 +24,7 @@ namespace Brimerel.Prometheus.Access.Control.InstrumentValues
 		/// <summary>
 		/// Gets a value indicating if the instrument value can be modified.
 		/// </summary>
-		private bool ReadOnly { get; set; }
+		internal bool ReadOnly { get; private set; }
 
 		/// <summary>
 		/// Gets an instance of the setting command.
