@@ -262,6 +262,38 @@ namespace Brimerel.Prometheus.Access.Tests
 			Assert.Equal(0, second.Users);
 		}
 
+		[Fact]
+		public void LastScanIsCopiedWhileNewScansArrive()
+		{
+			InstrumentAccess access;
+			var instrument = Hosting.Host(out access);
+			var scans = Enumerable.Range(0, 3000).Select(i => new ScanBuilder().Header(0.01, i, 0, 0, 0, B, C).Centroid(445.12f, 100f).Build()).ToArray();
+			Exception failure = null;
+			bool done = false;
+			var reader = new System.Threading.Thread(() =>
+			{
+				try
+				{
+					while (!done)
+						using (var last = access.MsScanContainer.GetLastMsScan())
+							if (last != null)
+								Assert.Equal(1, last.CentroidCount);
+				}
+				catch (Exception ex)
+				{
+					failure = ex;
+				}
+			});
+			reader.Start();
+			foreach (var scan in scans)
+				instrument.ScanDone(scan);
+			done = true;
+			reader.Join();
+			access.Dispose();
+			Assert.Null(failure);
+			Assert.All(scans, scan => Assert.Equal(0, scan.Users));
+		}
+
 		// --- acquisition errors
 
 		[Fact]
@@ -289,6 +321,8 @@ namespace Brimerel.Prometheus.Access.Tests
 			var instrument = Hosting.Host(out access);
 			using (access)
 			{
+				instrument.AnalogTraces("0.25;1.5;0.5");
+				Assert.Equal(0.5, access.GetAnalogTraceContainer(1).LastValue.Value);
 				var points = new IAnalogTracePoint[2];
 				access.GetAnalogTraceContainer(0).AnalogTracePointArrived += (s, e) => points[0] = e.TracePoint;
 				access.GetAnalogTraceContainer(1).AnalogTracePointArrived += (s, e) => points[1] = e.TracePoint;

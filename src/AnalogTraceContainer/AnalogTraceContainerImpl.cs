@@ -33,12 +33,14 @@ namespace Brimerel.Prometheus.Access.AnalogTraceContainer
       m_analogTracesParser.Scan(e.Command.TraceInfo);
       Double raw = m_analogTracesParser.Time ?? -1;
       Double value = m_analogTracesParser.Intensities[Channel] ?? Double.NaN;
-      if (raw > 0 && !Double.IsNaN(value) && AnalogTracePointArrived != null)
+      if (raw > 0 && !Double.IsNaN(value))
       {
         if (m_lastValue == null || m_lastValue.Value != value || m_lastValue.RawOccurrence != raw)
         {
           m_lastValue = new AnalogTracePoint(value, raw);
-          AnalogTracePointArrived(this, new AnalogTracePointEventArgsImpl(m_lastValue));
+          var handler = AnalogTracePointArrived;
+          if (handler != null)
+            handler(this, new AnalogTracePointEventArgsImpl(m_lastValue));
         }
       }
     }

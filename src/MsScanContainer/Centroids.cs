@@ -34,7 +34,7 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 			m_parent = parent;
 			// Every enumerator counts as one user of the scan; Dispose(true) undoes this and
 			// disposes the scan when the count reaches zero.
-			m_parent.UseCount++;
+			Interlocked.Increment(ref m_parent.UseCount);
 			var profileInfo = new ProfileInfoData();
 			profileInfo.B = B;
 			profileInfo.C = C;
@@ -87,9 +87,9 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 		}
 		protected virtual void Dispose(bool disposeEvenManagedStuff) {
 			if (m_parent != null) {
-				m_parent.UseCount--;
+				int useCount = Interlocked.Decrement(ref m_parent.UseCount);
 				if (disposeEvenManagedStuff) {
-					if (m_parent.UseCount == 0)
+					if (useCount == 0)
 						try {
 							m_parent.Dispose();
 						} catch { }

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections;
+using System.Threading;
 using Brimerel.Interfaces.InstrumentAccess_V1.MsScanContainer;
 using Brimerel.Prometheus.FileIO;
 
@@ -26,12 +27,11 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 				// otherwise ObjectDisposedException is thrown. The new enumerator then adds its
 				// own use.
 				try {
-					++parent.UseCount;
-					if (parent.UseCount > 1 && !parent.Disposed) {
+					if (Interlocked.Increment(ref parent.UseCount) > 1 && !parent.Disposed) {
 						return new CentroidsV1(new Centroids(parent, m_rawScan, B, C));
 					}
 				} finally {
-					--parent.UseCount;
+					Interlocked.Decrement(ref parent.UseCount);
 				}
 			}
 			throw new ObjectDisposedException("IScan");
@@ -40,12 +40,11 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 			var parent = (m_parent.Target as MsScan);
 			if (parent != null) {
 				try {
-					++parent.UseCount;
-					if (parent.UseCount > 1 && !parent.Disposed) {
+					if (Interlocked.Increment(ref parent.UseCount) > 1 && !parent.Disposed) {
 						return new Centroids(parent, m_rawScan, B, C);
 					}
 				} finally {
-					--parent.UseCount;
+					Interlocked.Decrement(ref parent.UseCount);
 				}
 			}
 			throw new ObjectDisposedException("IScan");

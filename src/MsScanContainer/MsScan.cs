@@ -109,7 +109,7 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 		/// Raised by each centroid enumerator and lowered when it is disposed; the enumerator that
 		/// brings it to zero also disposes this scan.
 		/// </summary>
-		internal int UseCount { get; set; }
+		internal int UseCount;
 		#region IScan Members
 		/// <summary>Gets raw data that are securely hold until this instance gets disposed.</summary>
 		/// <param name="data">Gets the pointer to the raw data.</param>

@@ -33,6 +33,7 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
         /// disposed only in OnScanArrived.
         /// </summary>
         private MsScanIncarnation m_lastScan;
+        private readonly object m_lastScanLock = new object();
         private InfoBag m_bag;
         /// <summary>
         /// Information for the current acquisition. It is replaced only by info with a higher id,
@@ -177,7 +178,7 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
         /// count on the old MsScan and disposes the MsScan if no other handle still holds it.
         /// </summary>
         private void OnScanArrived(MsScanIncarnation lastScan) {
-            {
+            lock (m_lastScanLock) {
                 MsScanIncarnation cache = m_lastScan;
                 m_lastScan = lastScan;
                 if(null!=cache) {
@@ -207,12 +208,15 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
         }
 
         /// <summary>
-        /// Reads the field once and returns a new handle with its own count, which the caller must
-        /// dispose. Returns null before the first scan and after Shutdown.
+        /// Copies the handle under the lock that OnScanArrived holds while it swaps and disposes it,
+        /// and returns a new handle with its own count, which the caller must dispose. Returns null
+        /// before the first scan and after Shutdown.
         /// </summary>
         public IMsScan GetLastMsScan() {
-            MsScanIncarnation lastScan= m_lastScan;
-            return null != lastScan ? new MsScanIncarnation(lastScan) : null;
+            lock (m_lastScanLock) {
+                MsScanIncarnation lastScan= m_lastScan;
+                return null != lastScan ? new MsScanIncarnation(lastScan) : null;
+            }
         }
 
         public event EventHandler<MsScanEventArgs> MsScanArrived;
@@ -245,12 +249,12 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
         /// </summary>
         internal MsScanIncarnation(MsScanIncarnation informationSource) {
             m_hostedElement = informationSource.m_hostedElement;
-            m_hostedElement.UseCount++;
+            Interlocked.Increment(ref m_hostedElement.UseCount);
         }
 
         internal MsScanIncarnation(ScanInfo scan, AcquisitionInfoContainer acquisitionInfoContainer) {
             m_hostedElement = new MsScan(scan, acquisitionInfoContainer);
-            m_hostedElement.UseCount++;
+            Interlocked.Increment(ref m_hostedElement.UseCount);
         }
 
         /// <summary>
@@ -264,13 +268,13 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 
         protected virtual void Dispose(bool disposeEvenManagedStuff) {
             if (null != m_hostedElement) {
-                m_hostedElement.UseCount--;
+                int useCount = Interlocked.Decrement(ref m_hostedElement.UseCount);
                 if (disposeEvenManagedStuff) {
                     // Example: a scan held by the container and by one GetLastMsScan copy has
                     // UseCount 2. Disposing the copy leaves 1, and the container's later Dispose
                     // brings it to 0 and disposes the MsScan. Exceptions from that disposal are
                     // ignored.
-                    if (0 == m_hostedElement.UseCount) {
+                    if (0 == useCount) {
                         try {
                             m_hostedElement.Dispose();
                         } catch { 
@@ -417,7 +421,7 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 
         internal NoiseBand(MsScan parent, RawScan scan) {
             m_parent = parent;
-            m_parent.UseCount++;
+            Interlocked.Increment(ref m_parent.UseCount);
             m_noiseSection = scan.NoiseSection;
             // Each node takes three words, and a null section gives zero nodes. For example, 9
             // noise words yield 3 nodes.
@@ -435,9 +439,9 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
         /// </summary>
         protected virtual void Dispose(bool disposeEvenManagedStuff) {
             if (null != m_parent) {
-                m_parent.UseCount--;
+                int useCount = Interlocked.Decrement(ref m_parent.UseCount);
                 if (disposeEvenManagedStuff) {
-                    if (0 == m_parent.UseCount) {
+                    if (0 == useCount) {
                         try {
                             m_parent.Dispose();
                         } catch {
@@ -537,12 +541,12 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
                     // other holder still has the scan. Example: UseCount 1 becomes 2 and passes,
                     // NoiseBand raises it to 3, and the finally block leaves 2. If nobody held the
                     // scan, 0 becomes 1 and the call throws.
-                    int useCount = ++parent.UseCount;
+                    int useCount = Interlocked.Increment(ref parent.UseCount);
                     if (1 < useCount && !parent.Disposed) {
                         return new NoiseBand(parent, m_rawScan);
                     }
                 }finally {
-                    --parent.UseCount;
+                    Interlocked.Decrement(ref parent.UseCount);
                 }
             }
             throw new ObjectDisposedException("IScan");
