@@ -224,6 +224,13 @@ namespace Brimerel.Prometheus.Access.Tests
 			row = (IExactiveTableRow)access.Methods.CreateTable(typeof(IInclusionTable)).CreateRow();
 			row.SetXmlColumnValue("Mass", "300");
 			Assert.Equal("300.0000", row.ColumnValues["Mass [m/z]"]);
+
+			// Values set back and forth in both forms: the last one set wins.
+			row.ColumnValues["Mass [m/z]"] = "445.12";
+			row.SetXmlColumnValue("Mass", "300");
+			row.ColumnValues["Mass [m/z]"] = "445.12";
+			row.SetXmlColumnValue("Mass", "300");
+			Assert.Equal("300.0000", row.ColumnValues["Mass [m/z]"]);
 		}
 
 		[Fact]

@@ -34,7 +34,7 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 			}
 			set
 			{
-				var modified = value != m_guiText;
+				var modified = !m_guiValid || value != m_guiText;
 				m_guiText = value;
 				m_guiValid = true;
 				if ( modified )
@@ -60,7 +60,7 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 			}
 			set
 			{
-				var modified = value != m_xmlText;
+				var modified = !m_xmlValid || value != m_xmlText;
 				m_xmlText = value;
 				m_xmlValid = true;
 				if ( modified )
@@ -99,7 +99,7 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 			}
 			set
 			{
-				var modified = value == null ? m_data != null : !value.Equals( m_data );
+				var modified = !m_dataValid || ( value == null ? m_data != null : !value.Equals( m_data ) );
 				m_data = value;
 				m_dataValid = true;
 				if ( modified )
