@@ -177,12 +177,12 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
             }
             else if( newMode is IWorkflow.Modes.IOffMode || newMode is IWorkflow.Modes.IForcedOffMode )
             {
-                // Off and ForcedOff both end here and report OK; a request reaches the generator
-                // only when the snapshot is not already Off.
-                if( current.SystemMode != IWorkflow.SystemMode.Off )
-                    _stateGenerator.SetState( IWorkflow.SystemMode.Off );
+                // Off and ForcedOff both end here, in the same pattern as On: no request when
+                // already Off, otherwise the generator's result.
+                if( current.SystemMode == IWorkflow.SystemMode.Off )
+                    return IWorkflow.ChangeResult.OK;
 
-                return IWorkflow.ChangeResult.OK;
+                return _stateGenerator.SetState( IWorkflow.SystemMode.Off );
             }
             else if( newMode is IWorkflow.Modes.IStandbyMode || newMode is IWorkflow.Modes.IForcedStandbyMode )
             {

@@ -361,7 +361,7 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
 						break;
 
 					case "finishing":
-						systemMode = SystemMode.DirectControl;
+						systemMode = SystemMode.Running;
 						break;
 
 					case "pause":

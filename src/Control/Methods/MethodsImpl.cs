@@ -87,7 +87,11 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 
 			var method = new MethodFileInfo( filename, InfoBag, m_validationProperties );
 			if ( !method.ReRead( Constants.ServerDisplayName( InstrumentId ) ) )
-				throw new Exception( method.Error );
+			{
+				var error = method.Error;
+				method.Dispose();
+				throw new Exception( error );
+			}
 
 			// if exists, release
 			if ( m_method != null )

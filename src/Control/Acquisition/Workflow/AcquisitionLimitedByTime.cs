@@ -36,7 +36,7 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition.Workflow
 
     private static string Test(TimeSpan span)
     {
-      if ( span < TimeSpan.FromMilliseconds(10) || span > TimeSpan.FromHours(250) )
+      if ( span < TimeSpan.FromMinutes(0.01) || span > TimeSpan.FromHours(250) )
       {
         return "The value must be between 0.01 min and 15000 min.";
       }

@@ -175,7 +175,7 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition.Workflow
       {
         return null;
       }
-      if ( span.Value < TimeSpan.FromMilliseconds(10) || span.Value > TimeSpan.FromHours(250) )
+      if ( span.Value < TimeSpan.FromMinutes(0.01) || span.Value > TimeSpan.FromHours(250) )
       {
         return "The value must be between 0.01 min and 15000 min.";
       }
