@@ -83,9 +83,9 @@ namespace Brimerel.Prometheus.Access.Control
 		/// </remarks>
 		public bool Load(String filename)
 		{
-			Role.Set missedPrivileges;
-			if (!m_instrumentValues.Validator.Verify(Assembly.GetCallingAssembly(), out missedPrivileges)
-				&& (missedPrivileges & Role.Set.Api) == 0 && !m_instrumentValues.Role.HasApi)
+			Role.Set grantedPrivileges;
+			if (!m_instrumentValues.Validator.Verify(Assembly.GetCallingAssembly(), out grantedPrivileges)
+				&& (grantedPrivileges & Role.Set.Api) == 0 && !m_instrumentValues.Role.HasApi)
 			{
 				throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Api, System.Globalization.CultureInfo.CurrentUICulture));
 			}
@@ -101,9 +101,9 @@ namespace Brimerel.Prometheus.Access.Control
 		/// <returns>Returns true if the tunefile data was stored.</returns>
 		public bool Store(String filename)
 		{
-			Role.Set missedPrivileges;
-			if (!m_instrumentValues.Validator.Verify(Assembly.GetCallingAssembly(), out missedPrivileges)
-				&& (missedPrivileges & Role.Set.Api) == 0 && !m_instrumentValues.Role.HasApi)
+			Role.Set grantedPrivileges;
+			if (!m_instrumentValues.Validator.Verify(Assembly.GetCallingAssembly(), out grantedPrivileges)
+				&& (grantedPrivileges & Role.Set.Api) == 0 && !m_instrumentValues.Role.HasApi)
 			{
 				throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Api, System.Globalization.CultureInfo.CurrentUICulture));
 			}

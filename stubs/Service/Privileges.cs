@@ -18,7 +18,6 @@ namespace Brimerel.Prometheus.Privileges
 		{
 			None = 0,
 			Api = 1,
-			API = Api,
 			Extended = 2,
 			Service = 4,
 			Factory = 8,

@@ -110,9 +110,9 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
             // and CancelAcquisition.
             Role.Set granted;
             if( !_instrumentValues.Validator.Verify( System.Reflection.Assembly.GetCallingAssembly(), out granted )
-                && ( granted & Role.Set.API ) == 0
+                && ( granted & Role.Set.Api ) == 0
                 && !_instrumentValues.Role.HasApi )
-                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.API, CultureInfo.CurrentUICulture ) );
+                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.Api, CultureInfo.CurrentUICulture ) );
 
             // One snapshot drives every decision below, even if the generator changes state during
             // the call.
@@ -207,9 +207,9 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
         {
             Role.Set granted;
             if( !_instrumentValues.Validator.Verify( System.Reflection.Assembly.GetCallingAssembly(), out granted )
-                && ( granted & Role.Set.API ) == 0
+                && ( granted & Role.Set.Api ) == 0
                 && !_instrumentValues.Role.HasApi )
-                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.API, CultureInfo.CurrentUICulture ) );
+                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.Api, CultureInfo.CurrentUICulture ) );
 
             // No mode check is done here; the generator's boolean result is returned directly.
             return _stateGenerator.PauseOperation( true );
@@ -219,9 +219,9 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
         {
             Role.Set granted;
             if( !_instrumentValues.Validator.Verify( System.Reflection.Assembly.GetCallingAssembly(), out granted )
-                && ( granted & Role.Set.API ) == 0
+                && ( granted & Role.Set.Api ) == 0
                 && !_instrumentValues.Role.HasApi )
-                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.API, CultureInfo.CurrentUICulture ) );
+                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.Api, CultureInfo.CurrentUICulture ) );
 
             return _stateGenerator.ResumeOperation( true );
         }
@@ -287,9 +287,9 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
         {
             Role.Set granted;
             if( !_instrumentValues.Validator.Verify( System.Reflection.Assembly.GetCallingAssembly(), out granted )
-                && ( granted & Role.Set.API ) == 0
+                && ( granted & Role.Set.Api ) == 0
                 && !_instrumentValues.Role.HasApi )
-                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.API, CultureInfo.CurrentUICulture ) );
+                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.Api, CultureInfo.CurrentUICulture ) );
             // Acquisitions start only from On; Standby, Off, Paused or a running acquisition all
             // give IncompatibleMode before the request is examined.
             if( this.State.SystemMode != IWorkflow.SystemMode.On )
@@ -331,9 +331,9 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
         {
             Role.Set granted;
             if( !_instrumentValues.Validator.Verify( System.Reflection.Assembly.GetCallingAssembly(), out granted )
-                && ( granted & Role.Set.API ) == 0
+                && ( granted & Role.Set.Api ) == 0
                 && !_instrumentValues.Role.HasApi )
-                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.API, CultureInfo.CurrentUICulture ) );
+                throw new PrivilegeNotHeldException( Role.GetUiNameOf( Role.Set.Api, CultureInfo.CurrentUICulture ) );
 
             // Only a running or paused acquisition can be cancelled; every other mode returns
             // IncompatibleMode.

@@ -91,8 +91,8 @@ namespace Brimerel.Prometheus.Access.Control.InstrumentValues
 		{
 			// The rights are checked on every request, as the role or the calling assembly may differ from
 			// those of the cached value.
-			Role.Set missed;
-			bool isAllowed = Validator.Verify(callingAssembly, out missed);
+			Role.Set granted;
+			bool isAllowed = Validator.Verify(callingAssembly, out granted);
 
 			if (!isAllowed && ProhibitedWellKnownNodes.Contains((WellKnownNode)number))
 			{
@@ -109,7 +109,7 @@ namespace Brimerel.Prometheus.Access.Control.InstrumentValues
 				}
 				else if (FactoryWellKnownNodes.Contains((WellKnownNode)number))
 				{
-					if (!isAllowed && (missed & Role.Set.Factory) == 0 && !Role.HasFactory)
+					if (!isAllowed && (granted & Role.Set.Factory) == 0 && !Role.HasFactory)
 					{
 						throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Factory, CultureInfo.CurrentUICulture));
 					}
@@ -117,16 +117,16 @@ namespace Brimerel.Prometheus.Access.Control.InstrumentValues
 				}
 				else
 				{
-					readOnly = !Role.HasApi && (missed & Role.Set.Api) == 0;
+					readOnly = !Role.HasApi && (granted & Role.Set.Api) == 0;
 				}
 			}
 			else
 			{
-				if (!isAllowed && (missed & Role.Set.Service) == 0 && !Role.HasService)
+				if (!isAllowed && (granted & Role.Set.Service) == 0 && !Role.HasService)
 				{
 					throw new PrivilegeNotHeldException(Role.GetUiNameOf(Role.Set.Service, CultureInfo.CurrentUICulture));
 				}
-				readOnly = !Role.HasDeveloper && (missed & Role.Set.Developer) == 0;
+				readOnly = !Role.HasDeveloper && (granted & Role.Set.Developer) == 0;
 			}
 
 			Value value;
