@@ -298,12 +298,12 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
 		/// <param name="treeData">The node's new state.</param>
 		private void ProcessAcquisitionNodeData(ControlTreeData treeData)
 		{
-			string oldRaw = ((treeData == null) ? "" : treeData.Value);
-			if (m_rawAcquisition == oldRaw)
+			string newRaw = ((treeData == null) ? "" : treeData.Value);
+			if (m_rawAcquisition == newRaw)
 			{
 				return;
 			}
-			m_rawAcquisition = oldRaw;
+			m_rawAcquisition = newRaw;
 
 			// process new value
 			double? percentage = null;
@@ -393,12 +393,12 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
 		/// <param name="treeData">The node's new state.</param>
 		private void ProcessVirtualInstrumentNodeData(ControlTreeData treeData)
 		{
-			string oldRaw = ((treeData == null) ? "" : treeData.Value);
-			if (m_rawVi == oldRaw)
+			string newRaw = ((treeData == null) ? "" : treeData.Value);
+			if (m_rawVi == newRaw)
 			{
 				return;
 			}
-			m_rawVi = oldRaw;
+			m_rawVi = newRaw;
 
 			InstrumentState viState = InstrumentState.Disconnected;
 
@@ -420,12 +420,12 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
 		/// <param name="treeData">The node's new state.</param>
         private void ProcessProceduresNodeData(ControlTreeData treeData)
 		{
-			string oldRaw = ((treeData == null) ? "" : treeData.Value);
-            if (m_rawProcedures == oldRaw)
+			string newRaw = ((treeData == null) ? "" : treeData.Value);
+            if (m_rawProcedures == newRaw)
 			{
 				return;
 			}
-            m_rawProcedures = oldRaw;
+            m_rawProcedures = newRaw;
 
 			SystemMode? procedure = null;
 			string description = null;
