@@ -95,14 +95,14 @@ namespace Brimerel.Prometheus.Access.Control.InstrumentValues
 					? new IParameterDescription[] { }
 					: (value ?? new IParameterDescription[] { });
 
-				bool changed = false;
+				bool unchanged = false;
 				if (Commands == null)
 				{
-					changed = commands.Length == 0;
+					unchanged = commands.Length == 0;
 				}
 				else if (commands.Length == Commands.Length)
 				{
-					changed = true;
+					unchanged = true;
 					for (int i = 0; i < commands.Length; i++)
 					{
 						if (commands[i].Name != Commands[i].Name
@@ -110,13 +110,13 @@ namespace Brimerel.Prometheus.Access.Control.InstrumentValues
 							|| commands[i].DefaultValue != Commands[i].DefaultValue
 							|| commands[i].Help != Commands[i].Help)
 						{
-							changed = false;
+							unchanged = false;
 						}
 					}
 				}
 
 				m_commands = commands;
-				if (!changed && CommandsChanged != null)
+				if (!unchanged && CommandsChanged != null)
 				{
 					CommandsChanged(this, EventArgs.Empty);
 				}
