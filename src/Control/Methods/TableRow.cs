@@ -133,16 +133,16 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 				if ( !ContainsKey( name ) )
 					throw new InvalidOperationException( "Cell \"" + name + "\" is missing in a row." );
 			var start = sb.Length;
-			foreach ( var others in dataStore )
+			foreach ( var entry in dataStore )
 			{
 				if ( sb.Length != start )
 					sb.Append( ';' );
-				if ( others.Value.Column != null )
-					sb.Append( others.Value.Column.XmlName );
+				if ( entry.Value.Column != null )
+					sb.Append( entry.Value.Column.XmlName );
 				else
-					sb.Append( others.Key );
+					sb.Append( entry.Key );
 				sb.Append( '=' );
-				sb.Append( others.Value.XmlText );
+				sb.Append( entry.Value.XmlText );
 			}
 		}
 
@@ -369,11 +369,11 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 		///<returns>A <see cref="T:System.Collections.Generic.IEnumerator`1"/> that can be used to iterate through the collection.</returns>
 		public IEnumerator<KeyValuePair<string, string>> GetEnumerator()
 		{
-			var xs = new List<KeyValuePair<string, string>>( dataStore.Count );
+			var pairs = new List<KeyValuePair<string, string>>( dataStore.Count );
 			foreach ( var element in dataStore )
 				if ( element.Value.Column != null )
-					xs.Add( new KeyValuePair<string, string>( element.Key, element.Value.GuiText ) );
-			return ( xs as IEnumerable<KeyValuePair<string, string>> ).GetEnumerator();
+					pairs.Add( new KeyValuePair<string, string>( element.Key, element.Value.GuiText ) );
+			return pairs.GetEnumerator();
 		}
 
 		///<summary>Returns an enumerator that iterates through a collection.</summary>
