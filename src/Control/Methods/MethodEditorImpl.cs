@@ -221,7 +221,7 @@ namespace Brimerel.Prometheus.Access.Control.Methods
       if (control == null)
         throw new ArgumentException("Either this instrument does not support the desired table type or the parameter tableIndex is not in the valid range.");
 
-      t.ExportToMe(control, ((Brimerel.MethodEditor.Generic.InstrumentValues)(object)m_implementation.InstrumentValues).Toolbox);
+      t.ExportToMe(control, m_implementation.InstrumentValues.Toolbox);
     }
     
     public string[] GetGlobalValueNames()

@@ -65,7 +65,7 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 				var col = new TableColumnDescription( column );
 				result[col.Name] = col;
 			}
-			var prop = ( table as object ).GetType().GetProperty( "XmlTableType", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.Instance );
+			var prop = table.GetType().GetProperty( "XmlTableType", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.Instance );
 			xmlName = (string) prop.GetValue( table, null );
 			return result;
 		}
@@ -139,8 +139,7 @@ namespace Brimerel.Prometheus.Access.Control.Methods
 			var tableLike = CreateTableInternal( tableType );
 			var method = Load( methodName );
 			var doc = new XmlDocument();
-			var tmpXml = method.Content;
-			doc.LoadXml( tmpXml );
+			doc.LoadXml( method.Content );
 
 			XmlNode node = null;
 			var masses = doc["InstrumentSetupMethod"][tableLike.XmlName];
