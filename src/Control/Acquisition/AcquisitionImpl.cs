@@ -410,12 +410,12 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition
         {
             get { return TriggerNamesContent; }
         }
-        private static readonly string[] TriggerNamesContent = new string[] { "WaitForContactClosure" };
+        private static readonly string[] TriggerNamesContent = new string[] { WaitForContactClosureTrigger.TriggerName };
 
         public IXWorkflow.ITrigger CreateTrigger( string triggerName )
         {
             // Matching is exact and case-sensitive, since string == compares ordinally.
-            if( triggerName == "WaitForContactClosure" )
+            if( triggerName == WaitForContactClosureTrigger.TriggerName )
             {
                 return new WaitForContactClosureTrigger(_instrumentValues);
             }

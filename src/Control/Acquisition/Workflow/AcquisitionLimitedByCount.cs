@@ -80,7 +80,7 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition.Workflow
         error = Interfaces.InstrumentAccess_V1.Control.Acquisition.ChangeResult.InvalidArgument;
         return "";
       }
-      values["AcquisitionTime"] = "Scans " + workflow.NumberOfScans.ToString(NumberFormatInfo.InvariantInfo);
+      values["AcquisitionTime"] = ByCount + " " + workflow.NumberOfScans.ToString(NumberFormatInfo.InvariantInfo);
 
       return Brimerel.Prometheus.Manager.Com.InstrumentImplementation.ApplyRunSettings(EmptyXmlHeader,values);
     }

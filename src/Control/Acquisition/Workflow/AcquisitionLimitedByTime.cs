@@ -76,9 +76,8 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition.Workflow
         error = Interfaces.InstrumentAccess_V1.Control.Acquisition.ChangeResult.InvalidArgument;
         return "";
       }
-      values["AcquisitionTime"] = "Minutes " + workflow.Duration.TotalMinutes.ToString("F2", NumberFormatInfo.InvariantInfo);
-      msg = Brimerel.Prometheus.Manager.Com.InstrumentImplementation.ApplyRunSettings(EmptyXmlHeader,values);
-      return msg;
+      values["AcquisitionTime"] = ByTime + " " + workflow.Duration.TotalMinutes.ToString("F2", NumberFormatInfo.InvariantInfo);
+      return Brimerel.Prometheus.Manager.Com.InstrumentImplementation.ApplyRunSettings(EmptyXmlHeader,values);
     }
   }
 }

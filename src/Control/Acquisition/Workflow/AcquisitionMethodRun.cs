@@ -221,7 +221,7 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition.Workflow
 
       if ( workflow.Duration != null )
       {
-        dict["AcquisitionTime"] = "Minutes " + workflow.Duration.Value.TotalMinutes.ToString("F2", NumberFormatInfo.InvariantInfo);
+        dict["AcquisitionTime"] = ByTime + " " + workflow.Duration.Value.TotalMinutes.ToString("F2", NumberFormatInfo.InvariantInfo);
       }
 
       string content;
@@ -232,10 +232,8 @@ namespace Brimerel.Prometheus.Access.Control.Acquisition.Workflow
         return "";
       }
 
-      var methodName = workflow.MethodName.Trim();
-      dict["MethodFileName"] = methodName;
-      msg = Brimerel.Prometheus.Manager.Com.InstrumentImplementation.ApplyRunSettings(content,dict);
-      return msg;
+      dict["MethodFileName"] = workflow.MethodName.Trim();
+      return Brimerel.Prometheus.Manager.Com.InstrumentImplementation.ApplyRunSettings(content,dict);
     }
   }
 }
