@@ -55,10 +55,10 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 			}
 			// Later Add calls overwrite earlier ones, so a name found in several tables maps to
 			// the last one added: Trailer beats Status, Status beats TuneData, TuneData beats
-			// Cached. For example, a name present in both the constant and trailer tables maps to
+			// Constant. For example, a name present in both the constant and trailer tables maps to
 			// Trailer.
 			this.Bunches = new Dictionary<string, MsScanInformationSource>();
-			this.Add(this.Bunches, this.ConstantBunch.ItemNames, MsScanInformationSource.Cached);
+			this.Add(this.Bunches, this.ConstantBunch.ItemNames, MsScanInformationSource.Constant);
 			this.Add(this.Bunches, this.TuneDataBunch.ItemNames, MsScanInformationSource.TuneData);
 			this.Add(this.Bunches, this.StatusBunch.ItemNames, MsScanInformationSource.Status);
 			this.Add(this.Bunches, this.TrailerBunch.ItemNames, MsScanInformationSource.Trailer);

@@ -725,7 +725,7 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
         public Nullable<double> Resolution {
             get {
                 // A zero or negative resolution means none and yields null.
-                return (0 < m_resolution) ? new Nullable<double>((double)m_resolution) : null;
+                return (0 < m_resolution) ? new Nullable<double>(m_resolution) : null;
             }
         }
         #endregion
