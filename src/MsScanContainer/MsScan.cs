@@ -216,11 +216,11 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 			var subSectionOffsetEnabled = (m_rawScan.DefaultFeature & 0x00000080) != 0;
 			long headerWords = subSectionOffsetEnabled ? 3 : 2;
 			var dataStepping = 0.0;
-			var zeroFreqVar = 0.0;
+			var zeroFrequency = 0.0;
 			var insertIndex = 0;
 			var centroidCount = this.CentroidCount ?? 0;
 			if ((IntPtr)runner != IntPtr.Zero && m_rawScan.ProfileWords > 0) {
-				zeroFreqVar = *(double*)runner;
+				zeroFrequency = *(double*)runner;
 				dataStepping = *(double*)(runner + 2);
 				runner += 4;
 				// The entry count after the two doubles must equal the centroid count; one more
@@ -246,20 +246,20 @@ namespace Brimerel.Prometheus.Access.MsScanContainer {
 					// Point k of an entry has f = zero frequency + stepping × (start + k) and mass
 					// = B / f² + C / f⁴ + offset. For example, zero frequency 100, stepping 2 and
 					// start 5 give f = 110 for the first point and 112 for the next.
-					var freq1 = (zeroFreqVar + dataStepping * (dataStart));
+					var frequency = (zeroFrequency + dataStepping * (dataStart));
 					for (float intensity; dataPeaks-- > 0; ) {
 						intensity = *(float*)runner; ++runner;
 
-						var freq = freq1 * freq1;
-						var mass64 = this.B / freq;
-						mass64 += this.C / (freq * freq);
+						var frequencySquared = frequency * frequency;
+						var mass64 = this.B / frequencySquared;
+						mass64 += this.C / (frequencySquared * frequencySquared);
 						mass64 += dataSO;
 
 						masses[insertIndex] = mass64;
 						intensities[insertIndex] = intensity;
 						insertIndex++;
 
-						freq1 += dataStepping;
+						frequency += dataStepping;
 					}
 				}
 			}
